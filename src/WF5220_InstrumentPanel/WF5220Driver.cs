@@ -110,15 +110,14 @@ namespace WF5220_InstrumentPanel
             }
         }
         /// <summary>
-        /// Goes straight to the RTU master with no connection check, so it works only after Connect
-        /// in RTU mode.
+        /// Reads the RTD mode from holding register 0x13EE over either transport.
         /// </summary>
         public ushort ReadRTDMode(byte slaveId)
         {
             ushort regstart = 0x13EE;
             ushort regquantity = 1;
 
-            return _modbusRTUMaster.ReadHoldingRegisters(slaveId, regstart, regquantity)[0];
+            return ReadHoldingRegisters(slaveId, regstart, regquantity)[0];
         }
 
         // Method to read holding registers

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
 using System.Management;
@@ -51,6 +52,35 @@ namespace com_management
             if (!m.Success || !int.TryParse(m.Groups[1].Value, out int n))
                 return int.MaxValue;
             return n;
+        }
+
+        /// <summary>
+        /// Lists the Plug and Play devices with a "(COMn)" name whose PNPDeviceID holds the given
+        /// vendor and product IDs, so "0x2341" matches VID_2341. Ordered by port number.
+        /// </summary>
+        public static IReadOnlyList<ComPortInfo> ListPorts(string targetVid, string targetPid)
+        {
+            string vid = "VID_" + NormalizeHex4(targetVid);
+            string pid = "PID_" + NormalizeHex4(targetPid);
+            var ports = new List<ComPortInfo>();
+
+            using (var searcher = new ManagementObjectSearcher("SELECT Name, PNPDeviceID FROM Win32_PnPEntity WHERE Name LIKE '%(COM%'"))
+            {
+                foreach (ManagementObject device in searcher.Get())
+                {
+                    string name = device["Name"]?.ToString() ?? "";
+                    string deviceId = device["PNPDeviceID"]?.ToString() ?? "";
+                    if (!deviceId.Contains(vid, StringComparison.OrdinalIgnoreCase) ||
+                        !deviceId.Contains(pid, StringComparison.OrdinalIgnoreCase))
+                        continue;
+
+                    string portName = ExtractComPortName(name);
+                    if (portName != null)
+                        ports.Add(new ComPortInfo(portName, name));
+                }
+            }
+
+            return ports.OrderBy(p => ExtractComNumber(p.PortName)).ToList();
         }
 
         public static bool PortExists(string portName)
