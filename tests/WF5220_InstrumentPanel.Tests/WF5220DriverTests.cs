@@ -1,0 +1,61 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using WF5220Device;
+using Xunit;
+
+namespace WF5220_InstrumentPanel.Tests
+{
+    public class WF5220DriverTests
+    {
+        /// <summary>
+        /// The panel's connect and one poll of channel 2 (ConnectAsync, ReadModbusData).
+        /// </summary>
+        [Fact]
+        public void TcpJobReadsTheSelectedChannel()
+        {
+            using var board = new WF5220Board();
+            int port = board.ServeTcp(0);
+            board.Holding[0x13EE] = 1;
+            for (int i = 0; i < 12; i++)
+                board.Input[2 + 16 * 2 + i] = (ushort)(36500 + i);
+            board.Input[14 + 16 * 2] = 2534;
+            board.Input[15 + 16 * 2] = 0xFE0C;
+            board.Input[0] = 0x0005;
+            board.Input[1] = 0x0001;
+
+            using var driver = new WF5220Driver("127.0.0.1", port, WF5220Driver.Mode.TCP);
+            driver.Connect();
+            Assert.True(driver.IsConnected);
+            driver.WriteSingleRegister(1, 0, 60000);
+            Assert.Equal(60000, board.Holding[0]);
+            Assert.Equal(1, driver.ReadRTDMode(1));
+
+            double[] cells = driver.ReadInputRegisters(1, 2 + 16 * 2, 12).Select(d => d / 10000.0).ToArray();
+            double[] rtds = driver.ReadInputRegisters(1, 14 + 16 * 2, 4).Select(d => (double)(short)d / 100).ToArray();
+            ushort[] counter = driver.ReadInputRegisters(1, 0, 2);
+
+            Assert.Equal(3.65, cells[0], 6);
+            Assert.Equal(3.6511, cells[11], 6);
+            Assert.Equal(new[] { 25.34, -5.00 }, rtds[..2]);
+            Assert.InRange(((uint)counter[1] << 16) | counter[0], 65541u, 65542u);
+        }
+
+        [Fact]
+        public void DriverRefusesCallsItCannotServe()
+        {
+            Assert.Throws<InvalidOperationException>(() => new WF5220Driver("127.0.0.1", 502, WF5220Driver.Mode.NONE));
+
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            using var driver = new WF5220Driver("127.0.0.1", port, WF5220Driver.Mode.TCP);
+            Assert.Throws<InvalidOperationException>(() => driver.ReadHoldingRegisters(1, 0, 1));
+            var refused = Assert.Throws<InvalidOperationException>(() => driver.Connect());
+            Assert.Equal("Failed to connect to Modbus server.", refused.Message);
+            Assert.False(driver.IsConnected);
+        }
+    }
+}
