@@ -4,8 +4,8 @@ using System.Threading;
 namespace WF5220Device
 {
     /// <summary>
-    /// "tcp PORT": serves the board stand-in until the process is stopped, seeded with cells near
-    /// 3.6 V and RTDs near 25 °C.
+    /// "tcp PORT" or "rtu SERIALPORT [BAUD]": serves the board stand-in until the process is
+    /// stopped, seeded with cells near 3.6 V and RTDs near 25 °C.
     /// </summary>
     internal static class Program
     {
@@ -21,7 +21,10 @@ namespace WF5220Device
                     board.Input[14 + 16 * channel + k] = (ushort)random.Next(2400, 2600);
             }
 
-            board.ServeTcp(int.Parse(args[1]));
+            if (args[0] == "rtu")
+                board.ServeRtu(args[1], args.Length > 2 ? int.Parse(args[2]) : 115200);
+            else
+                board.ServeTcp(int.Parse(args[1]));
             Console.WriteLine($"WF5220 stand-in: Modbus {args[0]} on {args[1]}, Ctrl+C stops it.");
             Thread.Sleep(Timeout.Infinite);
         }

@@ -1,11 +1,13 @@
 // Stand-in for the WF5220 battery-monitor board, which this machine does not have. It serves the
 // panel's register map as Modbus slave 1 (function codes 01, 03, 04, 05, 06) over TCP on
-// 127.0.0.1, and simulates nothing but the measurement counter.
+// 127.0.0.1 and over RTU on a serial port, and simulates nothing but the measurement counter.
 using System;
+using System.IO.Ports;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using Modbus.Device;
 
 namespace WF5220Device
 {
@@ -27,6 +29,7 @@ namespace WF5220Device
         private readonly object _lock = new object();
         private readonly CancellationTokenSource _cts = new CancellationTokenSource();
         private TcpListener _listener;
+        private SerialPort _serialPort;
 
         public WF5220Board()
         {
@@ -45,10 +48,21 @@ namespace WF5220Device
             return ((IPEndPoint)_listener.LocalEndpoint).Port;
         }
 
+        /// <summary>
+        /// Opens the serial port (8N1) and answers slave id 1 on it until disposed.
+        /// </summary>
+        public void ServeRtu(string portName, int baudrate)
+        {
+            _serialPort = new SerialPort(portName, baudrate, Parity.None, 8, StopBits.One);
+            _serialPort.Open();
+            _ = Task.Run(ServeSerialPort);
+        }
+
         public void Dispose()
         {
             _cts.Cancel();
             _listener?.Stop();
+            _serialPort?.Dispose();
         }
 
         /// <summary>
@@ -95,6 +109,29 @@ namespace WF5220Device
                     header[5] = (byte)(response.Length + 1);
                     stream.Write([.. header, .. response]);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Every request used here is 8 bytes: slave id, function code, two words and the CRC. A
+        /// frame with a bad CRC or for another slave gets no answer, and what follows it is dropped.
+        /// </summary>
+        private void ServeSerialPort()
+        {
+            byte[] frame = new byte[8];
+            while (!_cts.IsCancellationRequested)
+            {
+                for (int read = 0; read < frame.Length; )
+                    read += _serialPort.Read(frame, read, frame.Length - read);
+                if (frame[0] != 1 || Crc16.Compute(frame, frame.Length) != 0)
+                {
+                    _serialPort.DiscardInBuffer();
+                    continue;
+                }
+
+                byte[] response = [1, .. Answer(frame[1..6]), 0, 0];
+                Crc16.Append(response);
+                _serialPort.Write(response, 0, response.Length);
             }
         }
 
