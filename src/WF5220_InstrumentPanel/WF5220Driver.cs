@@ -305,8 +305,8 @@ namespace WF5220_InstrumentPanel
             double[] tempVoltages = new double[3];
             for (int i = 0; i < 3; i++)
             {
-                // Raw value is hundredths; 2534 gives 25.34.
-                tempVoltages[i] = Convert.ToDouble(tempReadings[i]) / 100;
+                // Raw value is signed hundredths; 2534 gives 25.34 and 0xFE0C gives -5.00.
+                tempVoltages[i] = Convert.ToDouble((short)tempReadings[i]) / 100;
 
             }
 
@@ -314,13 +314,13 @@ namespace WF5220_InstrumentPanel
         }
 
         /// <summary>
-        /// Each module's discharge bits live in the holding register whose address equals the
-        /// module number; bit 0 is the first cell. Only the low 12 bits are reported, although
-        /// SetDischargeCoil accepts cells up to 15.
+        /// Each module's discharge bits live in holding register 1 + module number, after the loop
+        /// period in holding 0; bit 0 is the first cell. Only the low 12 bits are reported,
+        /// although SetDischargeCoil accepts cells up to 15.
         /// </summary>
         public bool[] ReadDischargeCoils(ushort moduleNbr)
         {
-            ushort[] dischargeCoils = ReadHoldingRegisters(1, moduleNbr, 1);
+            ushort[] dischargeCoils = ReadHoldingRegisters(1, (ushort)(1 + moduleNbr), 1);
 
             bool[] resultFlags = new bool[12];
             // Check if the bit is set for each bit position
@@ -347,7 +347,7 @@ namespace WF5220_InstrumentPanel
             }
 
             // read current holding register for the module
-            ushort[] regs = ReadHoldingRegisters(1, moduleNbr, 1);
+            ushort[] regs = ReadHoldingRegisters(1, (ushort)(1 + moduleNbr), 1);
             // Read-modify-write keeps the other cells' bits, but it is not atomic: a change made
             // by another writer between the read and the write is lost.
             ushort currentVal = regs[0];
@@ -364,7 +364,7 @@ namespace WF5220_InstrumentPanel
             if (updated != currentVal)
             {
                 // write back the new 16-bit value
-                WriteSingleRegister(1, moduleNbr, updated);
+                WriteSingleRegister(1, (ushort)(1 + moduleNbr), updated);
             }
 
 
