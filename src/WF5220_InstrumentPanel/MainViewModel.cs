@@ -115,7 +115,8 @@ public class MainViewModel : INotifyPropertyChanged
 
     public ObservableCollection<SelectableOption> Protocols { get; } = new ObservableCollection<SelectableOption>
     {
-        new SelectableOption { Name = "RTU", IsEnabled = true }
+        new SelectableOption { Name = "RTU", IsEnabled = true },
+        new SelectableOption { Name = "TCP", IsEnabled = true }
     };
 
     private bool _isConnected;
@@ -317,7 +318,7 @@ public class MainViewModel : INotifyPropertyChanged
         // then read once per connection and drives how the RTD values are scaled and shown.
         _driver.WriteSingleRegister(1, 0, _loopTimeValue);  // Example: write to register 0
 
-        _rtdMode = _driver.ReadRTDMode(1);
+        RtdMode = _driver.ReadRTDMode(1);
 
 
         _startTime = DateTime.UtcNow;
