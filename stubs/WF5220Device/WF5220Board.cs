@@ -14,7 +14,8 @@ namespace WF5220Device
     public class WF5220Board : IDisposable
     {
         /// <summary>
-        /// Holding 0 is the loop period in ms, 1 + N channel N's discharge bits, 0x13EE the RTD mode.
+        /// Holding 0 is the loop period in ms, 1 + N channel N's discharge bits, 0x13EE the RTD
+        /// mode.
         /// </summary>
         public readonly ushort[] Holding = new ushort[0x10000];
 
@@ -114,7 +115,7 @@ namespace WF5220Device
 
         /// <summary>
         /// Every request used here is 8 bytes: slave id, function code, two words and the CRC. A
-        /// frame with a bad CRC or for another slave gets no answer, and what follows it is dropped.
+        /// frame with a bad CRC or for another slave gets no answer, and what follows is dropped.
         /// </summary>
         private void ServeSerialPort()
         {

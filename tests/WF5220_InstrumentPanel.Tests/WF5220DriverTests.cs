@@ -38,6 +38,9 @@ namespace WF5220_InstrumentPanel.Tests
             Assert.Equal(3.6511, cells[11], 6);
             Assert.Equal(new[] { 25.34, -5.00 }, rtds[..2]);
             Assert.InRange(((uint)counter[1] << 16) | counter[0], 65541u, 65542u);
+
+            driver.Dispose();
+            Assert.False(driver.IsConnected);
         }
 
         [Fact]
