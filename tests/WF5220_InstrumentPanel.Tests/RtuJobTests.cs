@@ -11,7 +11,8 @@ namespace WF5220_InstrumentPanel.Tests
     {
         /// <summary>
         /// The panel's default protocol over socat's linked pair of ptys, the board on one end and
-        /// the driver with its own port settings (which need the ttyshim) on the other.
+        /// the driver with its own port settings (which need the ttyshim) on the other. The coil
+        /// calls take the serial master's overloads, which carry the slave id.
         /// </summary>
         [Fact]
         public void RtuJobRunsOverASerialLink()
@@ -47,6 +48,9 @@ namespace WF5220_InstrumentPanel.Tests
                 ushort discharge = driver.ReadHoldingRegisters(1, 1 + 3, 1)[0];
                 driver.WriteSingleRegister(1, 1 + 3, (ushort)(discharge | (1 << 5)));
                 Assert.Equal(0x0021, board.Holding[1 + 3]);
+
+                driver.WriteSingleCoil(1, 20, true);
+                Assert.Equal(new[] { 5 }, Enumerable.Range(0, 12).Where(i => driver.ReadCoils(1, 15)[i]));
 
                 driver.Dispose();
                 Assert.False(driver.IsConnected);
