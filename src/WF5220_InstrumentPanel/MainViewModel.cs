@@ -335,11 +335,11 @@ public class MainViewModel : INotifyPropertyChanged
         try
         {
             // The device period is halved for polling, floored at 500 ms: 1000 gives 500, 3000
-            // gives 1500. batchCount is how many polls fit in about 2 s, so 500 ms gives 4 samples
-            // per chart update and 1500 ms gives 1.
+            // gives 1500. batchCount is how many polls fit in about 2 s, at least one, so 500 ms
+            // gives 4 samples per chart update and 1500 ms or more gives 1.
             int delayMs = Math.Max(_loopTimeValue / 2, 500);  // tiempo en ms, mínimo 500ms
             var desiredBatchPeriod = TimeSpan.FromSeconds(2);
-            int batchCount = (int)(desiredBatchPeriod.TotalMilliseconds / delayMs);
+            int batchCount = Math.Max((int)(desiredBatchPeriod.TotalMilliseconds / delayMs), 1);
 
             bool IsSimulating = false;
 
@@ -364,7 +364,7 @@ public class MainViewModel : INotifyPropertyChanged
                         // Actualizar delayMs y batchCount con el nuevo loopTime
                         delayMs = Math.Max(_loopTimeValue / 2, 500);
                         desiredBatchPeriod = TimeSpan.FromSeconds(2);
-                        batchCount = (int)(desiredBatchPeriod.TotalMilliseconds / delayMs);
+                        batchCount = Math.Max((int)(desiredBatchPeriod.TotalMilliseconds / delayMs), 1);
                     }
 
                     var (vcell_data, rtd_data, counterData) = IsSimulating ? SimulateData() : ReadModbusData(_driver);
