@@ -285,15 +285,15 @@ public class MainViewModel : INotifyPropertyChanged
             _baudrateNbr_ = _baudrateNbr;
         }
 
-        // Only InvalidOperationException from Connect is caught here. Any other exception leaves
-        // IsConnected true with no loop running.
+        // Any failure of Connect, such as no TCP server or a missing or busy serial port, is shown
+        // and resets IsConnected.
         _driver = new WF5220Driver(_portName, _baudrateNbr_, _connectionMode);
 
         try
         {
             _driver.Connect();
         }
-        catch (InvalidOperationException ex)
+        catch (Exception ex)
         {
             System.Windows.MessageBox.Show(ex.Message, "Connection Error", MessageBoxButton.OK, MessageBoxImage.Warning);
             IsConnecting = false;
@@ -314,26 +314,27 @@ public class MainViewModel : INotifyPropertyChanged
             axis.Labels?.Clear();
         }
 
-        // Register 0 takes the sampling period, and it is sent before polling starts. RtdMode is
-        // then read once per connection and drives how the RTD values are scaled and shown.
-        _driver.WriteSingleRegister(1, 0, _loopTimeValue);  // Example: write to register 0
-
-        RtdMode = _driver.ReadRTDMode(1);
-
-
-        _startTime = DateTime.UtcNow;
-        IsConnected = true;
-
-        // Notify UI commands to update their CanExecute state
-        System.Windows.Input.CommandManager.InvalidateRequerySuggested();
-
-        _cts = new CancellationTokenSource();
-        var token = _cts.Token;
-        ushort lastWrittenLoopTime = _loopTimeValue;
-        IsConnecting = false;
-
         try
         {
+            // Register 0 takes the sampling period, and it is sent before polling starts. RtdMode
+            // is then read once per connection and drives how the RTD values are scaled and shown.
+            // A failure here or while polling is shown, and the finally below ends the session.
+            _driver.WriteSingleRegister(1, 0, _loopTimeValue);  // Example: write to register 0
+
+            RtdMode = _driver.ReadRTDMode(1);
+
+
+            _startTime = DateTime.UtcNow;
+            IsConnected = true;
+
+            // Notify UI commands to update their CanExecute state
+            System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+
+            _cts = new CancellationTokenSource();
+            var token = _cts.Token;
+            ushort lastWrittenLoopTime = _loopTimeValue;
+            IsConnecting = false;
+
             // The device period is halved for polling, floored at 500 ms: 1000 gives 500, 3000
             // gives 1500. batchCount is how many polls fit in about 2 s, at least one, so 500 ms
             // gives 4 samples per chart update and 1500 ms or more gives 1.
@@ -403,6 +404,10 @@ public class MainViewModel : INotifyPropertyChanged
             }
         }
         catch (TaskCanceledException) { }
+        catch (Exception ex)
+        {
+            System.Windows.MessageBox.Show(ex.Message, "Connection Error", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
         finally
         {
             _driver.Dispose();
