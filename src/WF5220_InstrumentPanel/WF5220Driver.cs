@@ -216,7 +216,7 @@ namespace WF5220_InstrumentPanel
 
             if (_mode == Mode.TCP)
             {
-                _modbusMaster.WriteSingleCoil(startAddress, state);
+                _modbusMaster.WriteSingleCoil(slaveId, startAddress, state);
             }
 
             if(_mode == Mode.RTU)

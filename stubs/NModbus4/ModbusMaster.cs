@@ -109,11 +109,6 @@ namespace Modbus.Device
 
         public static ModbusIpMaster CreateIp(TcpClient tcpClient) => new ModbusIpMaster(tcpClient);
 
-        /// <summary>
-        /// Unit id 0xFF, which a device reached directly over TCP ignores.
-        /// </summary>
-        public void WriteSingleCoil(ushort coilAddress, bool value) => WriteSingleCoil(0xFF, coilAddress, value);
-
         public override void Dispose() => _tcpClient.Dispose();
 
         protected override byte[] Exchange(byte slaveAddress, byte[] request)
