@@ -150,7 +150,7 @@ namespace WF5220_InstrumentPanel
 
         public void PopulateComPorts(string targetVid, string targetPid)
         {
-            _ports.Clear();
+            PortComboBox.Items.Clear();
 
             string query = "SELECT * FROM Win32_PnPEntity WHERE Name LIKE '%(COM%'";
 
@@ -177,7 +177,7 @@ namespace WF5220_InstrumentPanel
                     {
                         // "(COM7)" becomes "COM7".
                         string comPort = match.Value.Trim('(', ')');
-                        _ports.Add(new com_management.ComPortInfo(comPort, name));
+                        PortComboBox.Items.Add(comPort);
                     }
                 }
             }
