@@ -52,7 +52,7 @@ namespace com_management
 
         public void Stop()
         {
-            if (!_started && _watcher == null)
+            if (!_started)
                 return;
 
             try
