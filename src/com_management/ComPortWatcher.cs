@@ -52,7 +52,7 @@ namespace com_management
 
         public void Stop()
         {
-            if (!_started)
+            if (!_started && _watcher == null)
                 return;
 
             try
