@@ -150,7 +150,7 @@ namespace WF5220_InstrumentPanel
 
         public void PopulateComPorts(string targetVid, string targetPid)
         {
-            PortComboBox.Items.Clear();
+            _ports.Clear();
 
             string query = "SELECT * FROM Win32_PnPEntity WHERE Name LIKE '%(COM%'";
 
@@ -177,7 +177,7 @@ namespace WF5220_InstrumentPanel
                     {
                         // "(COM7)" becomes "COM7".
                         string comPort = match.Value.Trim('(', ')');
-                        PortComboBox.Items.Add(comPort);
+                        _ports.Add(new com_management.ComPortInfo(comPort, name));
                     }
                 }
             }
