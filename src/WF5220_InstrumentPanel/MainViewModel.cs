@@ -707,18 +707,18 @@ public class MainViewModel : INotifyPropertyChanged
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 
 
-    private (double[] vcell_data, double[] rtd_data, ushort[] counterData) ReadModbusData(WF5220Driver wf5221)
+    private (double[] vcell_data, double[] rtd_data, ushort[] counterData) ReadModbusData(WF5220Driver driver)
     {
         // Each channel has a 16-register block starting at 2 + 16 × channel: 12 cell voltages,
         // then 4 RTD registers. Channel 1 gives voltages at 18 and RTD at 30.
         ushort register_Vcell_address = (ushort)(2 + _selectedChannelNbr * 16);
         ushort register_RTD_address = (ushort)((2 + _selectedChannelNbr * 16) + 12);
 
-        ushort[] vcell_input = wf5221.ReadInputRegisters(1, register_Vcell_address, 12);
-        ushort[] vrtd_input = wf5221.ReadInputRegisters(1, register_RTD_address, 4);
+        ushort[] vcell_input = driver.ReadInputRegisters(1, register_Vcell_address, 12);
+        ushort[] vrtd_input = driver.ReadInputRegisters(1, register_RTD_address, 4);
 
         // Leer contador de mediciones (0x0000 y 0x0001)
-        ushort[] measurementCounter = wf5221.ReadInputRegisters(1, 0x0000, 2);
+        ushort[] measurementCounter = driver.ReadInputRegisters(1, 0x0000, 2);
 
         // Convert to voltages: DEC_VALUE / 10,000
         double[] vcell_data = vcell_input.Select(d => d / 10000.0).ToArray();
