@@ -243,9 +243,9 @@ public class MainViewModel : INotifyPropertyChanged
         IsConnected = true;
         IsConnecting = true;
 
-        WF5220Driver.Mode _connectionMode = WF5220Driver.Mode.NONE;
-        string _portName = "";
-        int _baudrateNbr_ = 0;
+        WF5220Driver.Mode connectionMode = WF5220Driver.Mode.NONE;
+        string ipOrComPort = "";
+        int portOrBaudrate = 0;
 
         // A loop left from an earlier session is cancelled before its token source is replaced.
         if (_cts != null)
@@ -267,27 +267,27 @@ public class MainViewModel : INotifyPropertyChanged
 
         if (SelectedProtocol?.Name == "TCP")
         {
-            _connectionMode = WF5220Driver.Mode.TCP;
-            _portName = IPAddress;
-            _baudrateNbr_ = _tcpPortNbr;
+            connectionMode = WF5220Driver.Mode.TCP;
+            ipOrComPort = IPAddress;
+            portOrBaudrate = _tcpPortNbr;
         }
         else if (SelectedProtocol?.Name == "RTU")
         {
-            _connectionMode = WF5220Driver.Mode.RTU;
-            _portName = _selectedCOMPort?.PortName;
-            if (String.IsNullOrEmpty(_portName) == true)
+            connectionMode = WF5220Driver.Mode.RTU;
+            ipOrComPort = _selectedCOMPort?.PortName;
+            if (String.IsNullOrEmpty(ipOrComPort))
             {
                 System.Windows.MessageBox.Show("Please select a COM port.");
                 IsConnecting = false;
                 IsConnected = false;
                 return;
             }
-            _baudrateNbr_ = _baudrateNbr;
+            portOrBaudrate = _baudrateNbr;
         }
 
         // Any failure of Connect, such as no TCP server or a missing or busy serial port, is shown
         // and resets IsConnected.
-        _driver = new WF5220Driver(_portName, _baudrateNbr_, _connectionMode);
+        _driver = new WF5220Driver(ipOrComPort, portOrBaudrate, connectionMode);
 
         try
         {
@@ -342,7 +342,7 @@ public class MainViewModel : INotifyPropertyChanged
             var desiredBatchPeriod = TimeSpan.FromSeconds(2);
             int batchCount = Math.Max((int)(desiredBatchPeriod.TotalMilliseconds / delayMs), 1);
 
-            bool IsSimulating = false;
+            bool isSimulating = false;
 
             while (!token.IsCancellationRequested)
             {
@@ -368,9 +368,9 @@ public class MainViewModel : INotifyPropertyChanged
                         batchCount = Math.Max((int)(desiredBatchPeriod.TotalMilliseconds / delayMs), 1);
                     }
 
-                    var (vcell_data, rtd_data, counterData) = IsSimulating ? SimulateData() : ReadModbusData(_driver);
+                    var (vcell_data, rtd_data, counterData) = isSimulating ? SimulateData() : ReadModbusData(_driver);
 
-                    if (!IsSimulating)
+                    if (!isSimulating)
                     {
                         // Invoke blocks this loop until the discharge bits are read on the UI
                         // thread. UpdateDischargeStates takes _driverLock there, which keeps it
