@@ -309,8 +309,8 @@ public class MainViewModel : INotifyPropertyChanged
         // Limpiar etiquetas del eje X
         foreach (var axis in XAxes)
         {
-            // The same list object that UpdateGraphicsData later casts to List<string> is cleared
-            // here, not replaced.
+            // The same list object that UpdateGraphicsData later fills is cleared here, not
+            // replaced.
             axis.Labels?.Clear();
         }
 
@@ -617,7 +617,7 @@ public class MainViewModel : INotifyPropertyChanged
     private void UpdateGraphicsData(List<double[]> voltageBatch, List<DateTime> measurementTimes, double[] rtd_data, ushort[] counterData)
     {
         // Obtener referencia a las etiquetas del eje X
-        var currentLabels = (List<string>)XAxes[0].Labels;
+        var currentLabels = XAxes[0].Labels;
 
         for (int i = 0; i < voltageBatch.Count; i++)
         {
