@@ -8,8 +8,7 @@ namespace WF5220_InstrumentPanel {
         /// not a MainViewModel.
         /// </summary>
         private void App_Exit(object sender, System.Windows.ExitEventArgs e) {
-            MainViewModel mainViewModel = (System.Windows.Application.Current.MainWindow != null ? System.Windows.Application.Current.MainWindow.DataContext : null) as MainViewModel;
-            mainViewModel?.Disconnect();
+            (Current.MainWindow?.DataContext as MainViewModel)?.Disconnect();
         }
     }
 }
