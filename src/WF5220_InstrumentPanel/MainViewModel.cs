@@ -319,7 +319,7 @@ public class MainViewModel : INotifyPropertyChanged
             // Register 0 takes the sampling period, and it is sent before polling starts. RtdMode
             // is then read once per connection and drives how the RTD values are scaled and shown.
             // A failure here or while polling is shown, and the finally below ends the session.
-            _driver.WriteSingleRegister(1, 0, _loopTimeValue);  // Example: write to register 0
+            _driver.WriteSingleRegister(1, 0, _loopTimeValue);  // Write register 0
 
             RtdMode = _driver.ReadRTDMode(1);
 
